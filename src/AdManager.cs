@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 
 namespace PelraLor.Ads.WindowsPhone7.WPF

@@ -1,11 +1,9 @@
 using System.IO.IsolatedStorage;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
-using System.Windows.Resources;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 

@@ -1251,7 +1251,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 }
 
                 PopupError returnCode = (PopupError)Enum.Parse(typeof(PopupError), strParams[0], true); 
-                if (returnCode != PopupError.NO_ERROR)
+                if (returnCode != PopupError.PopupErrorNo)
                 {
                     CallJavascript(_strJavascriptCallbackOpenPopupView, Convert.ToInt32(returnCode).ToString());
                 }

@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Data.Linq.Mapping;
  
-using System.Windows.Resources;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Globalization;

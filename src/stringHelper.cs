@@ -9,7 +9,6 @@ using System.Runtime.Serialization.Json;
 
 
 using System.IO.IsolatedStorage;
-using System.Windows.Resources;
 
 namespace PelraLor.Ads.WindowsPhone7.WPF
 {
