@@ -95,6 +95,23 @@ namespace PelraLor.Tests
         }
 
         [Fact]
+        public void Popup_opens_once_closes_on_back_until_presented_and_not_while_taken()
+        {
+            ShowAd("BACK");
+            string open = "adview:_g:'x':0,0,480,800:10:0:any:popped";
+            Play(open, "back");
+            Assert.True(Until(() => OpenPopups.Count == 0));
+
+            Play(open, open, "popup PelraLor2PopupViewDidPresent", "back");
+            Assert.False(Until(() => OpenPopups.Count != 1, 0.5));
+            Play("adview:_h");
+            Assert.True(Until(() => OpenPopups.Count == 0));
+
+            Play("adview:_k:true", open);
+            Assert.Empty(OpenPopups);
+        }
+
+        [Fact]
         public void Register_answers_444_000_and_empty_url()
         {
             Show("NONE");

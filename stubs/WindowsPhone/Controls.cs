@@ -126,7 +126,7 @@ namespace System.Windows.Controls
         public string Text { get; set; }
     }
 
-    public class Button : ContentControl
+    public class Button : Control
     {
         public event RoutedEventHandler Click;
 
@@ -160,7 +160,7 @@ namespace System.Windows.Controls
                 Dispatcher.BeginInvoke(() =>
                 {
                     if (opens && MediaOpened != null) MediaOpened(this, new RoutedEventArgs());
-                    if (!opens && MediaFailed != null) MediaFailed(this, new ExceptionRoutedEventArgs { ErrorException = new IOException("cannot open " + value) });
+                    if (!opens && MediaFailed != null) MediaFailed(this, new ExceptionRoutedEventArgs());
                 });
             }
         }
@@ -217,8 +217,6 @@ namespace System.Windows.Media
         public static readonly DependencyProperty GlobalOffsetZProperty = DependencyProperty.Register("GlobalOffsetZ", typeof(double), typeof(PlaneProjection), null);
 
         public double RotationY { get { return (double)GetValue(RotationYProperty); } set { SetValue(RotationYProperty, value); } }
-        public double LocalOffsetY { get { return (double)GetValue(LocalOffsetYProperty); } set { SetValue(LocalOffsetYProperty, value); } }
-        public double GlobalOffsetZ { get { return (double)GetValue(GlobalOffsetZProperty); } set { SetValue(GlobalOffsetZProperty, value); } }
     }
 
     /// <summary>Host side: what is shown, to find a page's browsers and the open popups.</summary>

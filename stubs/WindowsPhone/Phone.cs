@@ -29,10 +29,7 @@ namespace Microsoft.Phone.Controls
         public string Value { get; internal set; }
     }
 
-    public class NavigatingEventArgs : EventArgs
-    {
-        public Uri Uri { get; internal set; }
-    }
+    public class NavigatingEventArgs : EventArgs { }
 
     public class PhoneApplicationFrame : ContentControl { }
 
@@ -77,7 +74,7 @@ namespace Microsoft.Phone.Controls
         private void Load(Uri uri, string page)
         {
             Console.WriteLine("navigate " + page);
-            if (Navigating != null) Navigating(this, new NavigatingEventArgs { Uri = uri });
+            if (Navigating != null) Navigating(this, new NavigatingEventArgs());
             Dispatcher.BeginInvoke(() =>
             {
                 if (LoadCompleted != null) LoadCompleted(this, new NavigationEventArgs(uri));

@@ -73,7 +73,7 @@ namespace System.IO.IsolatedStorage
 
 namespace System.Data.Linq.Mapping
 {
-    public enum AutoSync { Default, Always, Never, OnInsert, OnUpdate }
+    public enum AutoSync { Default, OnInsert }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class TableAttribute : Attribute { }

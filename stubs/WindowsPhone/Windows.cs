@@ -29,10 +29,7 @@ namespace System.Windows
 
     public class RoutedEventArgs : EventArgs { }
 
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        public Exception ErrorException { get; internal set; }
-    }
+    public class ExceptionRoutedEventArgs : RoutedEventArgs { }
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
@@ -108,7 +105,6 @@ namespace System.Windows
         public double Width { get { return (double)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
         public double Height { get { return (double)GetValue(HeightProperty); } set { SetValue(HeightProperty, value); } }
         public string Name { get; set; }
-        public DependencyObject Parent { get; internal set; }
         internal bool IsLoaded { get; private set; }
 
         public event RoutedEventHandler Loaded;
@@ -143,15 +139,13 @@ namespace System.Windows
             if (Unloaded != null) Unloaded(this, new RoutedEventArgs());
         }
 
-        /// <summary>Makes child this element's own and shows or hides it with this element.</summary>
+        /// <summary>Shows a child that replaces old while this element is shown, and hides old.</summary>
         internal void Adopt(object child, object old = null)
         {
             FrameworkElement gone = old as FrameworkElement;
-            if (gone != null) { gone.Hide(); gone.Parent = null; }
+            if (gone != null) gone.Hide();
             FrameworkElement element = child as FrameworkElement;
-            if (element == null) return;
-            element.Parent = this;
-            if (IsLoaded) element.Show();
+            if (element != null && IsLoaded) element.Show();
         }
     }
 
