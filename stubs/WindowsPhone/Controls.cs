@@ -73,10 +73,6 @@ namespace System.Windows.Controls
         }
     }
 
-    public class UserControl : ContentControl { }
-
-    public class Page : UserControl { }
-
     public class UIElementCollection : Collection<UIElement>
     {
         private readonly Panel owner;

@@ -33,7 +33,7 @@ namespace Microsoft.Phone.Controls
 
     public class PhoneApplicationFrame : ContentControl { }
 
-    public class PhoneApplicationPage : Page
+    public class PhoneApplicationPage : ContentControl
     {
         public Shell.IApplicationBar ApplicationBar { get; set; }
         public event EventHandler<CancelEventArgs> BackKeyPress;

@@ -104,7 +104,6 @@ namespace System.Windows
 
         public double Width { get { return (double)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
         public double Height { get { return (double)GetValue(HeightProperty); } set { SetValue(HeightProperty, value); } }
-        public string Name { get; set; }
         internal bool IsLoaded { get; private set; }
 
         public event RoutedEventHandler Loaded;

@@ -45,8 +45,6 @@ namespace System.Windows.Markup
                 {
                     if (name != "Name") continue;
                     names[attribute.Value] = built;
-                    FrameworkElement named = built as FrameworkElement;
-                    if (named != null) named.Name = attribute.Value;
                     continue;
                 }
                 EventInfo handled = builtType.GetEvent(name);
