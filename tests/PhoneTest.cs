@@ -27,6 +27,7 @@ namespace PelraLor.Tests
         protected static readonly int DownServer = PelraLor.AdServer.Program.Start(new[] { "0", "--down", "appsrv1.service-a.example" });
 
         private readonly StringWriter output = new StringWriter();
+        private readonly TextWriter synchronizedOutput;
         private readonly Dictionary<string, byte[]> store;
         protected MainPage Page;
 
@@ -37,7 +38,8 @@ namespace PelraLor.Tests
 
         protected PhoneTest()
         {
-            Console.SetOut(TextWriter.Synchronized(output));
+            synchronizedOutput = TextWriter.Synchronized(output);
+            Console.SetOut(synchronizedOutput);
             UseServer(AdServer);
             using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -85,7 +87,8 @@ namespace PelraLor.Tests
 
         protected string Output
         {
-            get { return output.ToString(); }
+            // The synchronized writer locks itself while it writes from other threads.
+            get { lock (synchronizedOutput) return output.ToString(); }
         }
 
         /// <summary>The last line of output that holds text.</summary>
