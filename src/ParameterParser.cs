@@ -19,7 +19,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 {
                     parametersList.Add(string.Empty);
                 }
-                else if (strItem.Substring(0, 1).Equals("'") && strItem.Substring(length - 1).Equals("'"))
+                else if (length > 1 && strItem.Substring(0, 1).Equals("'") && strItem.Substring(length - 1).Equals("'"))
                 {
                     parametersList.Add(HttpUtility.UrlDecode(strItem.Substring(1, length - 2)));
                 }

@@ -25,7 +25,7 @@ namespace PelraLor.Tests
         [Fact]
         public void ParameterParser_decodes_quoted_parts_and_empties_null()
         {
-            Assert.Equal(new[] { "a:b c", string.Empty, "plain", "'x" }, ParameterParser.Parser("'a%3Ab+c':null:plain:'x"));
+            Assert.Equal(new[] { "a:b c", string.Empty, "plain", "'x", string.Empty, "'", string.Empty }, ParameterParser.Parser("'a%3Ab+c':null:plain:'x::':"));
         }
 
         [Fact]
