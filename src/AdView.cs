@@ -1426,7 +1426,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             try
             {
                 String strToCall = String.Empty;
-                strToCall = strFuncName + "(\"" + strParam + "\")";
+                strToCall = strFuncName + "(\"" + strParam.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029") + "\")";
                 _theBrowser.InvokeScript("eval", strToCall);
             }
             catch (Exception)

@@ -233,10 +233,11 @@ namespace PelraLor.Tests
         {
             ShowAd("STORAGE");
             Play("storage:_e", "storage:_a:2000", "storage:_b:'k1':'v%3A1':set", "storage:_b:'k2':'v2':set", "storage:_c:'k1':get",
-                "storage:_f:1:key", "storage:_g:keys", "storage:_d:'k1'", "storage:_h:count", "storage:_c:smfwv:version", "storage:_c:smfw:frame");
+                "storage:_f:1:key", "storage:_g:keys", "storage:_d:'k1'", "storage:_h:count", "storage:_c:smfwv:version", "storage:_c:smfw:frame",
+                "storage:_b:'k3':'%22a%5Cb%0D%0Ac%22':set", "storage:_c:'k3':get");
 
             string[] answers = Output.Split('\n').Where(line => line.StartsWith("script eval ") && !line.Contains("navigator")).Select(line => line.Substring(12)).ToArray();
-            Assert.Equal(new[] { "set(\"1\")", "set(\"1\")", "get(\"v:1\")", "key(\"k2\")", "keys(\"k1,k2\")", "count(\"1\")", "version(\"2\")", "frame(\"FRAME\")" }, answers);
+            Assert.Equal(new[] { "set(\"1\")", "set(\"1\")", "get(\"v:1\")", "key(\"k2\")", "keys(\"k1,k2\")", "count(\"1\")", "version(\"2\")", "frame(\"FRAME\")", "set(\"1\")", "get(\"\\\"a\\\\b\\r\\nc\\\"\")" }, answers);
             Assert.Equal(2000000, LocalStorageHelper.GetLocalStorageMaxSize());
             using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
             {
