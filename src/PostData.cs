@@ -1,8 +1,8 @@
 /*
  * Sends text to a url as a form-encoded POST through the asynchronous HttpWebRequest chain. Post
  * builds the request, the request-stream callback writes the body and asks for the response, and
- * the response callback reads the reply and drops it. The body passes between steps in one static
- * field shared by all calls, so the callback writes whatever that field holds when it runs.
+ * the response callback reads the reply and drops it. Each call hands its own body to its
+ * request-stream callback.
  */
 using System;
 using System.Net;
@@ -13,14 +13,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 {
     internal class PostData
     {
-        static string postData;
-
         public static void Post(string data, string url)
         {
-            postData = string.Empty;
             // The data gets a fixed run of ones and line breaks appended and is otherwise sent as
             // given, with no form encoding.
-            postData = data + "11111111111111111111111111111111111111111111111111111111111111111111\r\n\n\n";
+            string postData = data + "11111111111111111111111111111111111111111111111111111111111111111111\r\n\n\n";
             // A malformed url throws here, before any request is made.
             Uri theUri = new Uri(url);
 
@@ -29,18 +26,26 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             req.ContentType = "application/x-www-form-urlencoded";
             req.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.2; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
 
-            req.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), req);
+            req.BeginGetRequestStream(new AsyncCallback(asynchronousResult => GetRequestStreamCallback(asynchronousResult, postData)), req);
 
         }
 
         /// <summary>
         /// The whole body is written as UTF-8, and the stream is closed before BeginGetResponse is
-        /// called.
+        /// called. A WebException while getting the stream ends the exchange silently.
         /// </summary>
-        static void GetRequestStreamCallback(IAsyncResult asynchronousResult)
+        static void GetRequestStreamCallback(IAsyncResult asynchronousResult, string postData)
         {
             HttpWebRequest postRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = postRequest.EndGetRequestStream(asynchronousResult);
+            Stream postStream;
+            try
+            {
+                postStream = postRequest.EndGetRequestStream(asynchronousResult);
+            }
+            catch (WebException)
+            {
+                return;
+            }
 
             byte[] byteArray = Encoding.UTF8.GetBytes(postData);
 

@@ -131,6 +131,35 @@ namespace PelraLor.Tests
             Assert.True(Saw("GET http://appsrv1.service-b.example/cs2/TESTAPP?pos=EMPTY&"));
         }
 
+        [Fact]
+        public void PostData_sends_each_call_its_own_body()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            UseServer(((IPEndPoint)listener.LocalEndpoint).Port);
+            PostData.Post("first=1", "http://appsrv1.service-a.example/post");
+            PostData.Post("second=2", "http://appsrv1.service-a.example/post");
+            string bodies = string.Empty;
+            for (int i = 0; i < 2; i++)
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    StreamReader reader = new StreamReader(client.GetStream());
+                    int length = 0;
+                    for (string line = reader.ReadLine(); line != string.Empty; line = reader.ReadLine())
+                    {
+                        if (line.StartsWith("Content-Length:")) length = int.Parse(line.Substring(15));
+                    }
+                    char[] body = new char[length];
+                    reader.ReadBlock(body, 0, length);
+                    bodies += new string(body).Substring(0, 8);
+                    client.GetStream().Write("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8);
+                }
+            }
+            Assert.Contains("first=1", bodies);
+            Assert.Contains("second=2", bodies);
+        }
+
         /// <summary>A listener behind the proxy setting whose replies carry no url.</summary>
         private static int EmptyUrlServer()
         {
