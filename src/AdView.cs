@@ -1874,10 +1874,6 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
 
             Boolean status = LocalStorageHelper.GetPopupStatus();
-            if (status != true)
-            {
-                LocalStorageHelper.SetPopupStatus(true);
-            }
 
             int returnStatus = status == true ? 1 : 0;
             this.CallJavascript(jsCallbackForStatus, returnStatus.ToString());

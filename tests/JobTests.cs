@@ -169,7 +169,8 @@ namespace PelraLor.Tests
         {
             ShowAd("POP");
 
-            Play(PopupOpen + "10:1:any:popped");
+            Play("adview:_j:status", PopupOpen + "10:1:any:popped");
+            Assert.Contains("script eval status(\"0\")", Output);
             Assert.EndsWith("AdViewFullscreenEvent POP True", LastLine);
             Assert.True(Saw("navigate <p>popup</p>"));
             Play("adview:_j:status");
