@@ -879,74 +879,81 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 return;
             }
 
-            long contentLength = response.ContentLength;
-            int durationTime = Convert.ToInt32(response.Headers["x-st-duration"]);
-            long noTimeMinLength = Convert.ToInt32(response.Headers["x-sm-length"]);
-
-            if (durationTime == 0)
+            // The request and response are released however the read ends, also when a header or
+            // the read throws.
+            try
             {
-                durationTime = 500;
-            }
+                long contentLength = response.ContentLength;
+                int durationTime = Convert.ToInt32(response.Headers["x-st-duration"]);
+                long noTimeMinLength = Convert.ToInt32(response.Headers["x-sm-length"]);
 
-            if (noTimeMinLength == 0)
-            {
-                noTimeMinLength = contentLength;
-            }
-
-            _timeStart = new TimeSpan(DateTime.Now.Ticks);
-            Stream dataStream = response.GetResponseStream();
-            MemoryStream received = new MemoryStream();
-            byte[] buffer = new byte[4096];
-            int count = 0;
-            int bytesReceived = 0;
-            while (true)
-            {
-                int toRead = buffer.Length;
-                if (contentLength >= 0)
+                if (durationTime == 0)
                 {
-                    long remaining = contentLength - count;
-                    if (remaining <= 0)
+                    durationTime = 500;
+                }
+
+                if (noTimeMinLength == 0)
+                {
+                    noTimeMinLength = contentLength;
+                }
+
+                _timeStart = new TimeSpan(DateTime.Now.Ticks);
+                Stream dataStream = response.GetResponseStream();
+                MemoryStream received = new MemoryStream();
+                byte[] buffer = new byte[4096];
+                int count = 0;
+                int bytesReceived = 0;
+                while (true)
+                {
+                    int toRead = buffer.Length;
+                    if (contentLength >= 0)
+                    {
+                        long remaining = contentLength - count;
+                        if (remaining <= 0)
+                        {
+                            break;
+                        }
+                        toRead = (int)Math.Min(buffer.Length, remaining);
+                    }
+
+                    bytesReceived = dataStream.Read(buffer, 0, toRead);
+                    if (bytesReceived <= 0)
                     {
                         break;
                     }
-                    toRead = (int)Math.Min(buffer.Length, remaining);
-                }
 
-                bytesReceived = dataStream.Read(buffer, 0, toRead);
-                if (bytesReceived <= 0)
-                {
-                    break;
-                }
-
-                received.Write(buffer, 0, bytesReceived);
-                count += bytesReceived;
-                if (count >= noTimeMinLength)
-                {
-                    TimeSpan timeEnd = new TimeSpan(DateTime.Now.Ticks);
-                    TimeSpan subTime = _timeStart.Subtract(timeEnd).Duration();
-                    if (subTime.TotalMilliseconds > durationTime)
+                    received.Write(buffer, 0, bytesReceived);
+                    count += bytesReceived;
+                    if (count >= noTimeMinLength)
                     {
-                        request2.Abort();
-                        response.Close();
-                        break;
+                        TimeSpan timeEnd = new TimeSpan(DateTime.Now.Ticks);
+                        TimeSpan subTime = _timeStart.Subtract(timeEnd).Duration();
+                        if (subTime.TotalMilliseconds > durationTime)
+                        {
+                            request2.Abort();
+                            response.Close();
+                            break;
+                        }
                     }
                 }
-            }
             
-            base.Dispatcher.BeginInvoke(() =>
-            {
-                CalculateSpeed(count);
-            });
-            
-            byte[] data = received.ToArray();
-            string content = System.Text.Encoding.UTF8.GetString(data, 0, count);
-            base.Dispatcher.BeginInvoke(() =>
+                base.Dispatcher.BeginInvoke(() =>
                 {
-                    register_Completed(content);
+                    CalculateSpeed(count);
                 });
-
-            request2.Abort();
-            response.Close();
+            
+                byte[] data = received.ToArray();
+                string content = System.Text.Encoding.UTF8.GetString(data, 0, count);
+                base.Dispatcher.BeginInvoke(() =>
+                    {
+                        register_Completed(content);
+                    });
+            }
+            finally
+            {
+                request2.Abort();
+                response.Close();
+            }
         }
 
         private void CalculateSpeed(int length)

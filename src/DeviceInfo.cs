@@ -51,11 +51,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
                 if (localZone.BaseUtcOffset >= TimeSpan.Zero)
                 {
-                    _deviceGMT += "+" + localZone.BaseUtcOffset.Hours.ToString();
+                    _deviceGMT += "+" + localZone.BaseUtcOffset.TotalHours.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    _deviceGMT += "-" + Math.Abs(localZone.BaseUtcOffset.Hours).ToString();
+                    _deviceGMT += "-" + Math.Abs(localZone.BaseUtcOffset.TotalHours).ToString(CultureInfo.InvariantCulture);
                 }
             }
 

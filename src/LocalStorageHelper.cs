@@ -209,13 +209,14 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                     if (createNew && isoFile.FileExists(filePath))
                         isoFile.DeleteFile(filePath);
 
-                    StreamWriter sw = new StreamWriter(new IsolatedStorageFileStream(filePath, FileMode.OpenOrCreate, isoFile));
-                    // WriteLine adds a line break after the content, which ReadLine in ReadFile
-                    // strips off again.
-                    sw.WriteLine(content);
-                    // Closing the writer also closes the underlying isolated storage stream and
-                    // flushes the text before the store is disposed.
-                    sw.Close();
+                    // Disposing the writer, also when WriteLine throws, closes the underlying
+                    // isolated storage stream and flushes the text before the store is disposed.
+                    using (StreamWriter sw = new StreamWriter(new IsolatedStorageFileStream(filePath, FileMode.OpenOrCreate, isoFile)))
+                    {
+                        // WriteLine adds a line break after the content, which ReadLine in ReadFile
+                        // strips off again.
+                        sw.WriteLine(content);
+                    }
                 }
             }
             catch (Exception ex)

@@ -31,6 +31,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             videoInfo.videoWidthSet = width;
             videoInfo.videoHeightSet = height;
             videoInfo.callbackFuncName = callback;   
+            videoInfo.videoBufferRate = bufferRate;
             videoInfo.videoNeedFullscreen = isFullscreen;
             videoList.Add(videoInfo);
 
