@@ -574,7 +574,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             
             _theBrowser.Opacity = 0;
             
-            PrePareAllJavaScriotHandles();
+            PrepareAllJavascriptHandles();
 
             PhoneApplicationFrame rootFrame = Application.Current.RootVisual as PhoneApplicationFrame;
             if (rootFrame != null)
@@ -621,7 +621,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             if (!this.CheckUseable())
             {
                 MyDebug.WriteLine("check useable not pass");
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, "NO AD always");
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, "NO AD always");
                 return;
             }
 
@@ -629,7 +629,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 String strLog = "ApplicationID is null!";
                 MyDebug.WriteLine(strLog);
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, strLog);
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, strLog);
                 return;
             }
 
@@ -637,7 +637,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 String strLog = "AdPositionID is null!";
                 MyDebug.WriteLine(strLog);
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, strLog);
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, strLog);
                 return;
             }
 
@@ -652,7 +652,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
                 String strLog = "PelraLorAdView AD position ID " + AdPositionID + " too many, not allowed!";
                 MyDebug.WriteLine(strLog);
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, strLog);
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, strLog);
                 return;
             }
 
@@ -794,10 +794,10 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             if (startPage != null)
             {
                 String strFullType = startPage.Content.ToString();
-                int nSpit = strFullType.LastIndexOf(".");
-                if (nSpit != -1)
+                int nSplit = strFullType.LastIndexOf(".");
+                if (nSplit != -1)
                 {
-                    String strEnd = strFullType.Substring(0, nSpit);
+                    String strEnd = strFullType.Substring(0, nSplit);
                     return (strEnd + ".App");
 
                 }
@@ -849,13 +849,13 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
         private void registCallback(IAsyncResult asyncResult)
         {
-            HttpWebRequest request2;
+            HttpWebRequest request;
             HttpWebResponse response;
             try
             {
-                request2 = (HttpWebRequest)asyncResult.AsyncState;
+                request = (HttpWebRequest)asyncResult.AsyncState;
                 // Get the response
-                response = (HttpWebResponse)request2.EndGetResponse(asyncResult);
+                response = (HttpWebResponse)request.EndGetResponse(asyncResult);
             }
             catch (WebException)
             {
@@ -869,7 +869,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                request2.Abort();
+                request.Abort();
                 response.Close();
                 base.Dispatcher.BeginInvoke(() =>{
                         MyDebug.WriteLine("response status code not OK");
@@ -930,7 +930,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                         TimeSpan subTime = _timeStart.Subtract(timeEnd).Duration();
                         if (subTime.TotalMilliseconds > durationTime)
                         {
-                            request2.Abort();
+                            request.Abort();
                             response.Close();
                             break;
                         }
@@ -951,7 +951,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
             finally
             {
-                request2.Abort();
+                request.Abort();
                 response.Close();
             }
         }
@@ -1019,12 +1019,12 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             else if (url == NO_AD_ALWAYS)  
             {
                 LocalStorageHelper.SetAdClientStatus(NO_AD_ALWAYS);
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, "NO AD always");
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, "NO AD always");
             }
             else if (url == NO_AD_THISTIME || url == String.Empty || url == null)
             {
                 LocalStorageHelper.SetAdClientStatus(NO_AD_THISTIME);
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, "No AD this session");
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, "No AD this session");
             }
             else
             {
@@ -1060,7 +1060,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             strUrl += "&pop=" + UpperCaseUrlEncode(LocalStorageHelper.GetPopupStatus() ? "1" : "0");
             strUrl += "&uid=" + UpperCaseUrlEncode(DeviceInfo.GetDeviceUniqueId());
             strUrl += "&did=" + UpperCaseUrlEncode(DeviceInfo.GetDeviceUniqueId());
-            strUrl += "&mod=" + UpperCaseUrlEncode(DeviceInfo.GetDeviceMode());
+            strUrl += "&mod=" + UpperCaseUrlEncode(DeviceInfo.GetDeviceModel());
             strUrl += "&os=3";
             strUrl += "&osv=" + UpperCaseUrlEncode(DeviceInfo.GetDeviceOSVersion());
             strUrl += "&ua=" + UpperCaseUrlEncode(GetUserAgent());
@@ -1307,7 +1307,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
         }
 
-        private void PrePareAllJavaScriotHandles()
+        private void PrepareAllJavascriptHandles()
         {
             AdView esv = this;
             Dictionary<string, HandleJavascript> dict = new Dictionary<string, HandleJavascript>();
@@ -1327,7 +1327,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             dict.Add("storage:_a", this.HandleSetLocalStorageMaxSize);
             dict.Add("storage:_b", this.HandleSetLocalStorageItem);
             dict.Add("storage:_c", this.HandleGetLocalStorageItem);
-            dict.Add("storage:_d", this.HandleRevoveLocalStorageItem);
+            dict.Add("storage:_d", this.HandleRemoveLocalStorageItem);
             dict.Add("storage:_e", this.HandleRemoveLocalStorageAll);
             dict.Add("storage:_f", this.HandleFindKeyByIndex);
             dict.Add("storage:_g", this.HandleGetKeyList);
@@ -1366,11 +1366,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 String strDelimiter = ":";
                 HandleJavascript fun;
 
-                int nSpit = strVal.IndexOf(strDelimiter);
-                if (nSpit != -1)
+                int nSplit = strVal.IndexOf(strDelimiter);
+                if (nSplit != -1)
                 {
-                    strPassword = strVal.Substring(0, nSpit);
-                    strParams = strVal.Substring(nSpit + strDelimiter.Length);
+                    strPassword = strVal.Substring(0, nSplit);
+                    strParams = strVal.Substring(nSplit + strDelimiter.Length);
 
                     if (this._dict.TryGetValue(strPassword.ToLower(), out fun))
                     {
@@ -1381,11 +1381,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                         String strGetPasswordParams = strParams;
 
                         strVal = strGetPasswordParams;
-                        nSpit = strVal.IndexOf(strDelimiter);
-                        if (nSpit != -1)
+                        nSplit = strVal.IndexOf(strDelimiter);
+                        if (nSplit != -1)
                         {
-                            strPassword = strPassword + strDelimiter + strVal.Substring(0, nSpit);
-                            strParams = strVal.Substring(nSpit + strDelimiter.Length);
+                            strPassword = strPassword + strDelimiter + strVal.Substring(0, nSplit);
+                            strParams = strVal.Substring(nSplit + strDelimiter.Length);
                         }
                         else
                         {
@@ -1546,7 +1546,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 _popupSequence = PopupSequence.OnlyEmbeddedBrowser;
                 _adManager.GlobalFullscreenNotifyJS(true);
-                this.FullscreenPresentNofity();
+                this.FullscreenPresentNotify();
             }
 
             _isEmbeddedBrowserOpen = true;
@@ -1609,11 +1609,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
             if (System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
             {
-                this.OpenMarketpalce(url);
+                this.OpenMarketplace(url);
             }
         }
 
-        private void OpenMarketpalce(String strUrl)
+        private void OpenMarketplace(String strUrl)
         {
             Microsoft.Phone.Tasks.MarketplaceDetailTask marketPlaceDetailTask = new Microsoft.Phone.Tasks.MarketplaceDetailTask();
             marketPlaceDetailTask.ContentIdentifier = strUrl;
@@ -1713,12 +1713,12 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             String strAdEvent = listParams.ElementAt(0);
             if (AdViewEventCode.EVENT_NEWAD == (AdViewEventCode)Enum.Parse(typeof(AdViewEventCode), strAdEvent, true))
             {
-                AdViewEventNofify(AdViewEventCode.EVENT_NEWAD, "New AD OK");
+                AdViewEventNotify(AdViewEventCode.EVENT_NEWAD, "New AD OK");
                 _theBrowser.Opacity = 1;
             }
             else if (AdViewEventCode.EVENT_INVALIDAD == (AdViewEventCode)Enum.Parse(typeof(AdViewEventCode), strAdEvent, true))
             {
-                AdViewEventNofify(AdViewEventCode.EVENT_INVALIDAD, "No AD this time");
+                AdViewEventNotify(AdViewEventCode.EVENT_INVALIDAD, "No AD this time");
             }
 
             if (this.Visibility == Visibility.Collapsed)
@@ -1770,7 +1770,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 _popupSequence = PopupSequence.OnlyPopupView;
                 _adManager.GlobalFullscreenNotifyJS(true);
-                this.FullscreenPresentNofity();
+                this.FullscreenPresentNotify();
             }
 
             if (_thePopupPolicy == PopupPolicy.PopupPolicyVideoPrior || _thePopupPolicy == PopupPolicy.PopupPolicyWebviewPriorVideo)
@@ -2043,7 +2043,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             CallJavascript(jsCallbackForContent, value);
         }
 
-        private void HandleRevoveLocalStorageItem(String strParam)
+        private void HandleRemoveLocalStorageItem(String strParam)
         {
             if (strParam.Length < 1)
             {
@@ -2359,7 +2359,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
         #region OutterNotify
 
-        private void FullscreenPresentNofity()
+        private void FullscreenPresentNotify()
         {
             PhoneApplicationFrame rootFrame = Application.Current.RootVisual as PhoneApplicationFrame;
             PhoneApplicationPage startPage = rootFrame.Content as PhoneApplicationPage;
@@ -2423,7 +2423,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
         }
 
-        private void AdViewEventNofify(AdViewEventCode eventCode, String eventDescription)
+        private void AdViewEventNotify(AdViewEventCode eventCode, String eventDescription)
         {
             if (AdViewEvent != null)
             {

@@ -21,7 +21,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         static string _deviceManufacturer = string.Empty;
         static string _deviceName = string.Empty;
         static string _deviceMemory = string.Empty;
-        static string _deviceMode = string.Empty;
+        static string _deviceModel = string.Empty;
         static string _deviceScreenWidth = string.Empty;
         static string _deviceScreenHeight = string.Empty;
         static string _deviceCPU = string.Empty;
@@ -89,12 +89,12 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             return _deviceScreen;
         }
 
-        public static string GetDeviceMode()
+        public static string GetDeviceModel()
         {
             //生成设备机型
-            if (_deviceMode.Equals(string.Empty)) _deviceMode = DeviceInfo.GetDeviceName() + "(" + DeviceInfo.GetDeviceManufacturer() + ")";
+            if (_deviceModel.Equals(string.Empty)) _deviceModel = DeviceInfo.GetDeviceName() + "(" + DeviceInfo.GetDeviceManufacturer() + ")";
 
-            return _deviceMode;
+            return _deviceModel;
         }
 
         public static bool IsEmulator()

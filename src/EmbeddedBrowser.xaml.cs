@@ -75,18 +75,18 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             // below its place and rises into view.
             const double TIME_SPEED = 0.7;
             Storyboard s = new Storyboard();
-            DoubleAnimation animationAnime = new DoubleAnimation()
+            DoubleAnimation animation = new DoubleAnimation()
             {
                 From = 800,
                 To = 0,
                 Duration = TimeSpan.FromSeconds(TIME_SPEED)
             };
 
-            Storyboard.SetTarget(animationAnime, myAnimation);
-            Storyboard.SetTargetProperty(animationAnime, new PropertyPath(PlaneProjection.LocalOffsetYProperty));
+            Storyboard.SetTarget(animation, myAnimation);
+            Storyboard.SetTargetProperty(animation, new PropertyPath(PlaneProjection.LocalOffsetYProperty));
 
             s.Children.Clear();
-            s.Children.Add(animationAnime);
+            s.Children.Add(animation);
 
             s.Begin();
 
@@ -119,19 +119,19 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
             const double TIME_SPEED = 0.7;
             Storyboard s = new Storyboard();
-            DoubleAnimation animationAnime = new DoubleAnimation()
+            DoubleAnimation animation = new DoubleAnimation()
             {
                 From = 0,
                 To = 800,
                 Duration = TimeSpan.FromSeconds(TIME_SPEED)
             };
 
-            Storyboard.SetTarget(animationAnime, myAnimation);
-            Storyboard.SetTargetProperty(animationAnime, new PropertyPath(PlaneProjection.LocalOffsetYProperty));
+            Storyboard.SetTarget(animation, myAnimation);
+            Storyboard.SetTargetProperty(animation, new PropertyPath(PlaneProjection.LocalOffsetYProperty));
 
 
             s.Children.Clear();
-            s.Children.Add(animationAnime);
+            s.Children.Add(animation);
 
             s.Begin();
 
@@ -196,9 +196,9 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// </summary>
         private void fakeLoadUrl(string url)
         {
-            const string poster = "Mozilla/5.0 (compatible; MSIE 9.0; Windows Phone OS 7.5; Trident/5.0; IEMobile/9.0; HTC; 7 Mozart T8698)";
+            const string userAgent = "Mozilla/5.0 (compatible; MSIE 9.0; Windows Phone OS 7.5; Trident/5.0; IEMobile/9.0; HTC; 7 Mozart T8698)";
 
-            string headers = string.Format("User-Agent:{0}", poster);
+            string headers = string.Format("User-Agent:{0}", userAgent);
 
             theBrowser.Navigate(new Uri(url), null, headers);
         }

@@ -36,14 +36,14 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
                 //save new key-value
                 
-                KeyValueItem issueItem = new KeyValueItem 
+                KeyValueItem newItem = new KeyValueItem 
                 {                   
                     ItemKey = key,
                     ItemValue = value
                 };
 
                 //add the new item to the Items table
-                keyValueItemDataContext.KeyValueItems.InsertOnSubmit(issueItem);
+                keyValueItemDataContext.KeyValueItems.InsertOnSubmit(newItem);
 
                 //save the new item to the database
                 keyValueItemDataContext.SubmitChanges();

@@ -107,7 +107,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         #region 获取设置本地存储最大值
 
         static string maxSizeLocalStorage = "PelraLor2MaxSizeLocalStorage";
-        const long conDefultMaxSize = 1000000L;
+        const long conDefaultMaxSize = 1000000L;
         public static void SetLocalStorageMaxSize(long maxSize)
         {
             IsolatedStorageHelper.SaveObject<long>(maxSizeLocalStorage, maxSize);
@@ -117,9 +117,9 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             long size = IsolatedStorageHelper.GetObject<long>(maxSizeLocalStorage);
             // Raises any stored value below the default to 1000000: a saved 500 gives 1000000,
             // while a saved 2000000 is returned unchanged.
-            if (size < conDefultMaxSize)
+            if (size < conDefaultMaxSize)
             {
-                size = conDefultMaxSize;
+                size = conDefaultMaxSize;
             }
             return size;
         }
@@ -188,10 +188,10 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// 创建文件
         /// </summary>
         /// <param name="directoryName">目录名</param>
-        /// <param name="fileNameWithExtention">文件名加扩展名</param>
+        /// <param name="fileNameWithExtension">文件名加扩展名</param>
         /// <param name="content">文件内容</param>
         /// <param name="createNew"></param>
-        public static void CreateFile(string directoryName, string fileNameWithExtention, string content, bool createNew)
+        public static void CreateFile(string directoryName, string fileNameWithExtension, string content, bool createNew)
         {
             try
             {
@@ -199,10 +199,10 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 {
                     // An empty file name writes nothing; returning from inside the using block
                     // still disposes the store.
-                    if (string.IsNullOrEmpty(fileNameWithExtention))
+                    if (string.IsNullOrEmpty(fileNameWithExtension))
                         return;
 
-                    string filePath = GetFilePath(directoryName, fileNameWithExtention);
+                    string filePath = GetFilePath(directoryName, fileNameWithExtension);
                     // Deleting first matters because OpenOrCreate keeps an existing file's bytes,
                     // so writing shorter content over longer content would leave the old tail
                     // behind.
@@ -230,9 +230,9 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// 读取文件
         /// </summary>
         /// <param name="directoryName">目录名</param>
-        /// <param name="fileNameWithExtention">文件名加扩展名</param>
+        /// <param name="fileNameWithExtension">文件名加扩展名</param>
         /// <returns></returns>
-        public static string ReadFile(string directoryName, string fileNameWithExtention)
+        public static string ReadFile(string directoryName, string fileNameWithExtension)
         {
             // Stays empty when the name is empty, the file is missing or any exception occurs.
             string result = string.Empty;
@@ -241,9 +241,9 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    if (!string.IsNullOrEmpty(fileNameWithExtention))
+                    if (!string.IsNullOrEmpty(fileNameWithExtension))
                     {
-                        string filePath = GetFilePath(directoryName, fileNameWithExtention);
+                        string filePath = GetFilePath(directoryName, fileNameWithExtension);
                         if (isoFile.FileExists(filePath))
                         {
                             StreamReader sr = new StreamReader(new IsolatedStorageFileStream(filePath, FileMode.Open, isoFile));
@@ -267,19 +267,19 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// 删除文件
         /// </summary>
         /// <param name="directoryName">目录名</param>
-        /// <param name="fileNameWithExtention">文件名加扩展名</param>
+        /// <param name="fileNameWithExtension">文件名加扩展名</param>
         /// <returns></returns>
-        public static void DeleteFile(string directoryName, string fileNameWithExtention)
+        public static void DeleteFile(string directoryName, string fileNameWithExtension)
         {
             try
             {
                 using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    if (!string.IsNullOrEmpty(fileNameWithExtention))
+                    if (!string.IsNullOrEmpty(fileNameWithExtension))
                     {
                         // There is no existence check first; any exception the delete raises is
                         // discarded by the catch below.
-                        isoFile.DeleteFile(GetFilePath(directoryName, fileNameWithExtention));
+                        isoFile.DeleteFile(GetFilePath(directoryName, fileNameWithExtension));
                     }
                 }
             }
@@ -294,15 +294,15 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// 根据文件标示返回完整路径
         /// </summary>
         /// <param name="directoryName">目录名</param>
-        /// <param name="fileNameWithExtention">文件名加扩展名</param>
+        /// <param name="fileNameWithExtension">文件名加扩展名</param>
         /// <returns>isolated storage 路径</returns>
-        public static string GetFilePath(string directoryName, string fileNameWithExtention)
+        public static string GetFilePath(string directoryName, string fileNameWithExtension)
         {
             // Example: directory images with file a.txt gives images\a.txt; an empty directory
             // gives \a.txt; a null directory is left as null, and the concatenation treats it as
             // empty, giving just a.txt.
             if (directoryName != null && !directoryName.EndsWith(@"\")) directoryName += @"\";
-            return directoryName + fileNameWithExtention;
+            return directoryName + fileNameWithExtension;
         }
         #endregion
         #region 判断文件是否存在
@@ -310,9 +310,9 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// 判断文件是否存在
         /// </summary>
         /// <param name="directoryName">目录名</param>
-        /// <param name="fileNameWithExtention">文件名加扩展名</param>
+        /// <param name="fileNameWithExtension">文件名加扩展名</param>
         /// <returns></returns>
-        public static bool IsFileExist(string directoryName, string fileNameWithExtention)
+        public static bool IsFileExist(string directoryName, string fileNameWithExtension)
         {
             bool result = false;
 
@@ -321,7 +321,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     // Any exception, for example from an invalid path, leaves the result false.
-                    result = isoFile.FileExists(GetFilePath(directoryName, fileNameWithExtention));
+                    result = isoFile.FileExists(GetFilePath(directoryName, fileNameWithExtension));
                 }
             }
             catch (Exception ex)

@@ -97,17 +97,17 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
 
             Storyboard s = new Storyboard();
-            DoubleAnimation animationAnime = new DoubleAnimation()
+            DoubleAnimation animation = new DoubleAnimation()
             {
                 From = open ? hidden : shown,
                 To = open ? shown : hidden,
                 Duration = TimeSpan.FromSeconds(thePopupAnimation == PopupAnimation.PopupAnimationTypeNone ? 0 : TIME_SPEED)
             };
 
-            Storyboard.SetTarget(animationAnime, target);
-            Storyboard.SetTargetProperty(animationAnime, new PropertyPath(property));
+            Storyboard.SetTarget(animation, target);
+            Storyboard.SetTargetProperty(animation, new PropertyPath(property));
 
-            s.Children.Add(animationAnime);
+            s.Children.Add(animation);
             s.Begin();
             s.Completed += completed;
         }
@@ -148,11 +148,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             string strPassword = e.Value;
             string strParam = string.Empty;
 
-            int nSpit = e.Value.IndexOf(":");
-            if (nSpit != -1)
+            int nSplit = e.Value.IndexOf(":");
+            if (nSplit != -1)
             {
-                strPassword = e.Value.Substring(0, nSpit);
-                strParam = e.Value.Substring(nSpit + 1);
+                strPassword = e.Value.Substring(0, nSplit);
+                strParam = e.Value.Substring(nSplit + 1);
             }
 
             if (strPassword.Equals(stringHelper.Password_ClosePopupView))
