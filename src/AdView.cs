@@ -225,8 +225,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             set
             {
                 this.SetValue(AdSizeProperty, value);
-                AdSizeType adsize = (AdSizeType)value;
-                switch (adsize)
+                switch (value)
                 {
                     case AdSizeType.AdSize176x27:
                         this.SetWidth(176);
@@ -371,7 +370,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
             set
             {
-                JSCallbackOnScreenStatus( value == System.Windows.Visibility.Visible ? true : false);
+                JSCallbackOnScreenStatus(value == System.Windows.Visibility.Visible);
                 base.Visibility = value;
             }
         }
@@ -976,10 +975,8 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
         private void reRequest()
         {
-            int theInterval = Convert.ToInt32(REREQUEST_AFTER_SECONDS * 1000);
-
             _timerForRerequest = new DispatcherTimer();
-            _timerForRerequest.Interval = new TimeSpan(0, 0, 0, 0, theInterval);
+            _timerForRerequest.Interval = new TimeSpan(0, 0, 0, 0, REREQUEST_AFTER_SECONDS * 1000);
             _timerForRerequest.Tick += this._timerForRerequest_Tick;
             _timerForRerequest.Start();
         }
@@ -1048,14 +1045,12 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 strUrl += "&ps=" + UpperCaseUrlEncode(this.GetAdSizeString());
             }
             
-            if ((AdAnimationType)this.AdAnimation == AdAnimationType.AdAnimationRandom)
+            if (this.AdAnimation == AdAnimationType.AdAnimationRandom)
             {
                 Random random = new Random();
-                int nAni = random.Next(2, 9);
-                AdAnimationType radAni = (AdAnimationType)nAni;
-                this.AdAnimation = radAni;
+                this.AdAnimation = (AdAnimationType)random.Next(2, 9);
             }
-            strUrl += "&ani=" + UpperCaseUrlEncode(Convert.ToInt32((AdAnimationType)this.AdAnimation).ToString());
+            strUrl += "&ani=" + UpperCaseUrlEncode(Convert.ToInt32(this.AdAnimation).ToString());
             
             strUrl += "&pop=" + UpperCaseUrlEncode(LocalStorageHelper.GetPopupStatus() ? "1" : "0");
             strUrl += "&uid=" + UpperCaseUrlEncode(DeviceInfo.GetDeviceUniqueId());
@@ -1299,7 +1294,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             }
             else if (strPassword.Equals(stringHelper.Password_OpenBrowser))
             {
-                this.HandleOpenBrowser((string)strParams.ElementAt(0));
+                this.HandleOpenBrowser(strParams.ElementAt(0));
             }
             else if (strPassword.Equals(stringHelper.Password_PopupViewDidPresent))
             {
@@ -1309,7 +1304,6 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
         private void PrepareAllJavascriptHandles()
         {
-            AdView esv = this;
             Dictionary<string, HandleJavascript> dict = new Dictionary<string, HandleJavascript>();
 
             dict.Add("adview:_a", this.HandleSizeChange);
@@ -1345,7 +1339,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             dict.Add("media:_t", this.HandleVideoStop);
             dict.Add("media:_u", this.HandleSetVideoFullScreen);
                 
-            esv._dict = dict;
+            this._dict = dict;
         }
 
         private IDictionary<String, HandleJavascript> _dict;
@@ -1378,9 +1372,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                     }
                     else
                     {
-                        String strGetPasswordParams = strParams;
-
-                        strVal = strGetPasswordParams;
+                        strVal = strParams;
                         nSplit = strVal.IndexOf(strDelimiter);
                         if (nSplit != -1)
                         {
@@ -1417,8 +1409,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             MyDebug.WriteLine("adview call js :" + strFuncName);
             try
             {
-                String strToCall = String.Empty;
-                strToCall = strFuncName + "(  )";
+                String strToCall = strFuncName + "(  )";
                 _theBrowser.InvokeScript("eval", strToCall);
             }
             catch (Exception)
@@ -1432,8 +1423,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             MyDebug.WriteLine("adview call js:" + strFuncName + " with param:" + strParam);
             try
             {
-                String strToCall = String.Empty;
-                strToCall = strFuncName + "(\"" + strParam.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029") + "\")";
+                String strToCall = strFuncName + "(\"" + strParam.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029") + "\")";
                 _theBrowser.InvokeScript("eval", strToCall);
             }
             catch (Exception)
@@ -1464,8 +1454,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                     }
                 }
 
-                String strToCall = String.Empty;
-                strToCall = strFuncName + "(" + strList + ")";
+                String strToCall = strFuncName + "(" + strList + ")";
                 _theBrowser.InvokeScript("eval", strToCall);
             }
             catch (Exception)
@@ -2233,8 +2222,6 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 return;
             }
 
-            String jsCallbackForResult = listParams.ElementAt(0);
-           
             if (_popupView != null && _popupView.IsOpen)
             {
                 PopupView theContent = _popupView.Child as PopupView;
@@ -2263,8 +2250,6 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 return;
             }
-
-            String jsCallbackForResult = listParams.ElementAt(0);
 
             if (_popupView != null && _popupView.IsOpen)
             {
@@ -2295,8 +2280,6 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
                 return;
             }
 
-            String jsCallbackForResult = listParams.ElementAt(0);
-            
             if (_popupView != null && _popupView.IsOpen)
             {
                 PopupView theContent = _popupView.Child as PopupView;
@@ -2325,8 +2308,6 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
             {
                 return;
             }
-
-            String jsCallbackForResult = listParams.ElementAt(0);
 
             if (_popupView != null && _popupView.IsOpen)
             {

@@ -172,14 +172,12 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
 
         public static string GetDeviceFirmwareVersion()
         {
-            string deviceFirmwareVersion = Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("DeviceFirmwareVersion").ToString();
-            return deviceFirmwareVersion;
+            return Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("DeviceFirmwareVersion").ToString();
         }
 
         public static string GetDeviceHardwareVersion()
         {
-            string deviceFirmwareVersion = Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("DeviceHardwareVersion").ToString();
-            return deviceFirmwareVersion;
+            return Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("DeviceHardwareVersion").ToString();
         }
 
         public static string GetDeviceTotalMemory()

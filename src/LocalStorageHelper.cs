@@ -31,9 +31,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// <returns></returns>
         public static string GetAdClientStatus()
         {
-            string strRet = string.Empty;
-            strRet = ReadFile(string.Empty, statusFile);
-            return strRet;
+            return ReadFile(string.Empty, statusFile);
         }
 
         /// <summary>

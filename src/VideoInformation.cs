@@ -20,7 +20,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
     class VideoInfoManager
     {
         static List<VideoInformation> videoList = new List<VideoInformation>();
-        static uint videoCount = (uint)0;
+        static uint videoCount = 0;
         public static bool AddVideo(uint index, string url, int x, int y, int width, int height, string callback, uint bufferRate, bool isFullscreen = false)
         {
             VideoInformation videoInfo = new VideoInformation();
@@ -66,7 +66,7 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         public static void ClearVideoList()
         {
             videoList.Clear();
-            videoCount = (uint)0;
+            videoCount = 0;
         }
 
         public static bool IsValidIndex(uint index)
