@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PelraLor.Tests
 {
-    /// <summary>The rules, branches and error paths the jobs rest on.</summary>
+    /// <summary>The rules, branches and error paths the view rests on.</summary>
     public class RuleTests : PhoneTest
     {
         [Fact]

@@ -11,8 +11,8 @@ using Xunit;
 
 namespace PelraLor.Tests
 {
-    /// <summary>One test for each job of JOBS.md, in its order.</summary>
-    public class JobTests : PhoneTest
+    /// <summary>What an AdView on an app page does, one test each, from register to unload.</summary>
+    public class AdViewTests : PhoneTest
     {
         private const string PopupOpen = "adview:_g:'%3Cp%3Epopup%3C%2Fp%3E':0,0,480,800:";
 
