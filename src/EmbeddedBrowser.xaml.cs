@@ -36,14 +36,14 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
          * Constructor
          */
 
-        public EmbeddedBrowser(string url, AdView p)
+        public EmbeddedBrowser(string url, AdView parent)
         {
             // Must run before initialize, which uses theBrowser, myAnimation and Splash created
             // here.
             InitializeComponent();
 
             theUrl = url;
-            theAdViewParent = p;
+            theAdViewParent = parent;
             initialize();
         }
 

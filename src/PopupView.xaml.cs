@@ -41,11 +41,11 @@ namespace PelraLor.Ads.WindowsPhone7.WPF
         /// rect is x,y,width,height of the browser; popupAnimation is a PopupAnimation number. The
         /// parent acts on popupPolicy itself.
         /// </summary>
-        public PopupView(AdView p, string content, string rect, string popupPolicy, string popupAnimation)
+        public PopupView(AdView parent, string content, string rect, string popupPolicy, string popupAnimation)
         {
             InitializeComponent();
 
-            theAdViewParent = p;
+            theAdViewParent = parent;
             theContent = content;
             thePopupAnimation = (PopupAnimation)Enum.Parse(typeof(PopupAnimation), popupAnimation, true);
 
