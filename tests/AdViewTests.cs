@@ -53,7 +53,8 @@ namespace PelraLor.Tests
             Assert.True(Saw("AdViewEvent  EVENT_INVALIDAD AdPositionID is null!"));
             Assert.True(Saw("AdViewEvent CAP EVENT_INVALIDAD PelraLorAdView AD position ID CAP too many, not allowed!"));
             Assert.Contains("AdViewEvent CAP EVENT_INVALIDAD \n", Output);
-            Assert.Equal(2, Output.Split('\n').Count(line => line.StartsWith("AdViewEvent CAP")));
+            Assert.Equal(2, Lines("AdViewEvent CAP"));
+            Assert.True(Until(() => Lines("navigate http://appsrv1.service-a.example/ad/CAP?") == 2));
         }
 
         [Fact]

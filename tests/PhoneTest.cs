@@ -52,9 +52,10 @@ namespace PelraLor.Tests
         public void Dispose()
         {
             foreach (System.Windows.Controls.Primitives.Popup popup in VisualTreeHelper.GetOpenPopups()) popup.IsOpen = false;
-            Frame.Content = null;
-            // Lets the requests still on their way land now, not in the next test.
+            // Lets the requests still on their way land now, while the page is shown, not in the
+            // next test.
             Until(() => false, 0.5);
+            Frame.Content = null;
             using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 foreach (string name in iso.GetFileNames()) iso.DeleteFile(name);
@@ -102,6 +103,12 @@ namespace PelraLor.Tests
             get { return Output.TrimEnd('\n').Split('\n').Last(); }
         }
 
+        /// <summary>How many lines of output start with the text.</summary>
+        protected int Lines(string start)
+        {
+            return Output.Split('\n').Count(line => line.StartsWith(start));
+        }
+
         /// <summary>Runs the UI thread until the condition holds or the seconds have passed.</summary>
         protected static bool Until(Func<bool> condition, double seconds = 10)
         {
@@ -125,11 +132,14 @@ namespace PelraLor.Tests
             return page;
         }
 
-        /// <summary>Shows the page and waits until its first view has navigated to its ad page.</summary>
+        /// <summary>
+        /// Shows the page and waits until each of its views, all on one position, has navigated to
+        /// its ad page, so that no register reply lands in a later test.
+        /// </summary>
         protected MainPage ShowAd(MainPage page)
         {
             Show(page);
-            Assert.True(Saw("navigate http://appsrv1.service-a.example/ad/" + page.Views[0].AdPositionID + "?"));
+            Assert.True(Until(() => Lines("navigate http://appsrv1.service-a.example/ad/" + page.Views[0].AdPositionID + "?") == page.Views.Count));
             return page;
         }
 
